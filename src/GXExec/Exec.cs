@@ -75,9 +75,8 @@ namespace GXExec
 					return -1;
 				}
 				MethodInfo info = results.CompiledAssembly.EntryPoint;
-				// The entry point takes arguments only when at least one -arg: was given; a
-				// Main(string[]) invoked with no arguments throws, which the catch reports.
-				object returnValue = (count > 0) ? info.Invoke(null, new object[] { execArgs }) : info.Invoke(null, null);
+				// An entry point that declares a parameter gets the -arg: values, an empty array when none was given.
+				object returnValue = (info.GetParameters().Length > 0) ? info.Invoke(null, new object[] { execArgs ?? new string[0] }) : info.Invoke(null, null);
 				if (returnValue != null)
 					return (int)returnValue;
 				return 0;

@@ -51,6 +51,14 @@ namespace GXExec.Tests
 		}
 
 		[Fact]
+		public void MainWithParameterGetsEmptyArrayWithoutArguments()
+		{
+			(int code, string output) = Run(Prog("class P { static void Main(string[] args) { System.Console.WriteLine(args.Length); } }"));
+			Assert.Equal(0, code);
+			Assert.Equal("0\n", output);
+		}
+
+		[Fact]
 		public void PassesOtherArgumentsToTheCompiler()
 		{
 			(int code, string output) = Run(Prog("class P { static void Main() {\n#if GREET\nSystem.Console.Write(\"hi\");\n#endif\n} }"), "-define:GREET");
