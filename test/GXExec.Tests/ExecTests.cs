@@ -51,11 +51,14 @@ namespace GXExec.Tests
 		}
 
 		[Fact]
-		public void MainWithParameterGetsEmptyArrayWithoutArguments()
+		public void EntryPointGetsArgumentsOnlyWhenItDeclaresAParameter()
 		{
 			(int code, string output) = Run(Prog("class P { static void Main(string[] args) { System.Console.WriteLine(args.Length); } }"));
 			Assert.Equal(0, code);
 			Assert.Equal("0\n", output);
+			(code, output) = Run(Prog("class P { static void Main() { System.Console.Write(\"ran\"); } }"), "-arg:x");
+			Assert.Equal(0, code);
+			Assert.Equal("ran", output);
 		}
 
 		[Fact]
