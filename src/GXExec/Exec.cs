@@ -27,16 +27,16 @@ namespace GXExec
 			};
 			parameters.ReferencedAssemblies.Add("System.dll");
 			string GX_TEMP_COMPILE_DIR = Environment.GetEnvironmentVariable("GX_TEMP_COMPILE_DIR");
-			string TEMP_COMPILE_DIR = Environment.GetEnvironmentVariable("TEMP");
+			string TEMP = Environment.GetEnvironmentVariable("TEMP");
 			if (!string.IsNullOrEmpty(GX_TEMP_COMPILE_DIR))
 			{
-				string pGxTempCompileDir = GX_TEMP_COMPILE_DIR.Trim('"');
+				string tempCompileDir = GX_TEMP_COMPILE_DIR.Trim('"');
 				// A relative GX_TEMP_COMPILE_DIR is resolved under TEMP.
-				if (!Path.IsPathRooted(pGxTempCompileDir))
-					pGxTempCompileDir = Path.Combine(TEMP_COMPILE_DIR, pGxTempCompileDir);
-				if (!Directory.Exists(pGxTempCompileDir))
-					Directory.CreateDirectory(pGxTempCompileDir);
-				parameters.TempFiles = new TempFileCollection(pGxTempCompileDir);
+				if (!Path.IsPathRooted(tempCompileDir))
+					tempCompileDir = Path.Combine(TEMP, tempCompileDir);
+				if (!Directory.Exists(tempCompileDir))
+					Directory.CreateDirectory(tempCompileDir);
+				parameters.TempFiles = new TempFileCollection(tempCompileDir);
 			}
 			int count = 0;
 			for (int i = 1; i < args.Length; i++)
